@@ -3,7 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using TauObjects;
+using TauPlugin.TauObjects;
 using System.IO;
 
 namespace TauPlugin
