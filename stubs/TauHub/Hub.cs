@@ -18,6 +18,7 @@ namespace TauHub
         private const int dataPort = 19920;
         private const int commandPort = 19912;
         private const int sliceBytes = 32;
+        private const double calibrationSeconds = 2;
 
         private readonly ushort[] serials;
         private readonly SortedDictionary<string, string> mapping = new SortedDictionary<string, string>();
@@ -225,12 +226,12 @@ namespace TauHub
                         answer = "ok";
                         break;
                     case "calibration_init":
-                        calibrationEnd = DateTime.Now.AddSeconds(2);
+                        calibrationEnd = DateTime.Now.AddSeconds(calibrationSeconds);
                         answer = "started";
                         break;
                     case "calibration_status":
                         double left = (calibrationEnd - DateTime.Now).TotalSeconds;
-                        answer = left > 0 ? $"CALIBRATING {(int)((2 - left) * 50)}%" : "IDLE";
+                        answer = left > 0 ? $"CALIBRATING {(int)((calibrationSeconds - left) / calibrationSeconds * 100)}%" : "IDLE";
                         break;
                     case "mapping_get": answer = MappingText(); break;
                     case "mapping_templates_list": answer = "left_arm\nright_arm"; break;
