@@ -89,11 +89,11 @@ namespace TauPlugin
                 return;
             }
 
-            if (marker1 == 'd' || marker2 == 'p')
+            if (marker1 == 'd' && marker2 == 'p')
             {
                 packType = 0;
             }
-            else if (marker1 == 'a' || marker2 == '2')
+            else if (marker1 == 'a' && marker2 == '2')
             {
                 packType = 1;
             }
@@ -202,6 +202,12 @@ namespace TauPlugin
                     }
                 }
 
+                // debug section is not read: skipping its bytes so the mapping starts at its own offset
+                if (debug_n > 0)
+                {
+                    packetBufReader.BaseStream.Position += debug_b;
+                }
+
                 if (mapping_n > 0)
                 {
                     lock (MappingLocker)
@@ -298,8 +304,8 @@ namespace TauPlugin
 
             RespawnClient();
 
-            // desired until successful attempt
-            while (!thetaClient.Client.Connected)
+            // desired until successful attempt or disconnect requested
+            while (!thetaClient.Client.Connected && connectionStatus == 1)
             {
                 try
                 {
@@ -314,13 +320,14 @@ namespace TauPlugin
                 {
                     // fallback to ip address
 
+                    // only triggered if client was not connected
+                    // (a failed attempt may leave it connected, so it is respawned unconnected)
+                    RespawnClient();
+
                     try
                     {
                         if (announce_packet != null)
                         {
-                            // only triggered if client was not connected
-                            RespawnClient();
-
                             thetaClient.Connect(announce_packet.HubIP, thetaPort);
                             thetaClient.Send(sendBytes, sendBytes.Length);
                             thetaClient.Receive(ref remoteEP);
@@ -328,14 +335,18 @@ namespace TauPlugin
                     }
                     catch (SocketException)
                     {
-                        // failed with fallback connection as well - continue looping
+                        // failed with fallback connection as well - continue looping unconnected
+                        RespawnClient();
                     }
                 }
                 Thread.Sleep(100);
             }
 
             // connection successful - let receiver run
-            thetaClient.BeginReceive(new AsyncCallback(OnDataCallback), thetaClient);
+            if (thetaClient.Client.Connected)
+            {
+                thetaClient.BeginReceive(new AsyncCallback(OnDataCallback), thetaClient);
+            }
         }
 
         public void MainThreadTask()

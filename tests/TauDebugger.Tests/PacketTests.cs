@@ -12,7 +12,10 @@ namespace TauDebugger.Tests
     public class PacketTests
     {
         // Body as the protocol page describes it: section counts, section lengths, sections.
-        private static byte[] Body(string mapping, params (ushort serial, float[] readings)[] modules)
+        private static byte[] Body(string mapping, params (ushort serial, float[] readings)[] modules) =>
+            Body(mapping, new byte[0], modules);
+
+        private static byte[] Body(string mapping, byte[] debug, params (ushort serial, float[] readings)[] modules)
         {
             MemoryStream observations = new MemoryStream();
             BinaryWriter w = new BinaryWriter(observations);
@@ -29,11 +32,14 @@ namespace TauDebugger.Tests
 
             MemoryStream body = new MemoryStream();
             w = new BinaryWriter(body);
-            w.Write(new byte[] { (byte)modules.Length, 0, (byte)mappingCount });
+            w.Write(new byte[] { (byte)modules.Length, (byte)debug.Length, (byte)mappingCount });
             w.Write((ushort)observations.Length);
+            if (debug.Length > 0)
+                w.Write((ushort)debug.Length);
             if (mappingCount > 0)
                 w.Write((ushort)mappingBytes.Length);
             w.Write(observations.ToArray());
+            w.Write(debug);
             w.Write(mappingBytes);
             return body.ToArray();
         }
@@ -64,6 +70,11 @@ namespace TauDebugger.Tests
             Pages("dp", 3, Body("", moduleA, moduleB), 2).ForEach(network.parsePacket);
             Assert.Contains("module ff [left_arm]: +1.00 +0.00", network.GetDataPacket().ToString());
             Assert.Contains("module 1a: +0.50", network.GetDataPacket().ToString());
+
+            // A debug section sits between the observations and the mapping.
+            Pages("dp", 4, Body("ff=right_arm\n", new byte[] { 9, 9, 9 }, moduleA, moduleB), 3).ForEach(network.parsePacket);
+            Pages("dp", 5, Body("", moduleA, moduleB), 2).ForEach(network.parsePacket);
+            Assert.Contains("module ff [right_arm]:", network.GetDataPacket().ToString());
         }
 
         [Fact]
