@@ -47,6 +47,7 @@ namespace TauDebugger {
             } catch(IOException) {
                 Console.WriteLine("Unable to connect to server: timeout");
                 connected = false;
+                server.Close();
                 return "";
             }
             
@@ -69,8 +70,8 @@ namespace TauDebugger {
             if(_command.StartsWith("ping"))
                 verifyCommand = false;
 
-            // Keeps each write and its read paired so concurrent callers cannot take each other's
-            // replies.
+            // Keeps each write, its read and the decoding of the reply together so concurrent
+            // callers cannot take each other's replies.
             lock(requestLock) {
                 try {
                     ns.Write(Encoding.ASCII.GetBytes(_command), 0, _command.Length);
@@ -98,22 +99,28 @@ namespace TauDebugger {
                     return "[IOException]";
                 } catch(ObjectDisposedException) {
                     // Happens when socket is closed
+                    return "[DISCONNECTED]";
                 }
-            }
+                // A read of 0 bytes means the server has closed the connection.
+                if(recv == 0) {
+                    connected = false;
+                    return "[DISCONNECTED]";
+                }
 
-            stringData = Encoding.ASCII.GetString(data, 0, recv);
+                stringData = Encoding.ASCII.GetString(data, 0, recv);
 
-            if(verifyCommand) {
-                string commandSubstring = _command.Split(' ')[0];
-                // Drops the echoed word plus one separator, so "step 3" answered with "step ok"
-                // returns "ok".
-                if(stringData.StartsWith(commandSubstring))
-                    stringData = stringData.Remove(0, commandSubstring.Length + 1);
-                else
-                    stringData = "[INVALID] " + stringData;
-            }
+                if(verifyCommand) {
+                    string commandSubstring = _command.Split(' ')[0];
+                    // Drops the echoed word plus one separator, so "step 3" answered with "step ok"
+                    // returns "ok"; a reply of the word alone gives "".
+                    if(stringData.StartsWith(commandSubstring))
+                        stringData = stringData.Remove(0, Math.Min(commandSubstring.Length + 1, stringData.Length));
+                    else
+                        stringData = "[INVALID] " + stringData;
+                }
             
-            return stringData;
+                return stringData;
+            }
         }
 
         public void Disconnect() {

@@ -1,6 +1,11 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using TauDebugger.ViewModels;
 using Xunit;
 
@@ -96,7 +101,33 @@ namespace TauDebugger.Tests
 
             client.Connect("127.0.0.1");
             Assert.Equal("[INVALID] unknown command", client.SendCommand("no_such_command"));
+
+            // Two threads at once each get the reply to their own command.
+            int wrong = 0;
+            Parallel.For(0, 400, i => {
+                bool ping = i % 2 == 0;
+                if (client.SendCommand(ping ? "ping" : "module_list") != (ping ? "ping pong" : "1a\nff"))
+                    Interlocked.Increment(ref wrong);
+            });
+            Assert.Equal(0, wrong);
             client.Disconnect();
+
+            // A server that closes after the greeting and switch_to: the next command finds it gone.
+            TcpListener closing = new TcpListener(IPAddress.Parse("127.0.0.2"), 19912);
+            closing.Start();
+            Task server = Task.Run(() => {
+                using (TcpClient c = closing.AcceptTcpClient())
+                {
+                    c.GetStream().Write(Encoding.ASCII.GetBytes("hello"));
+                    c.GetStream().Read(new byte[1024]);
+                    c.GetStream().Write(Encoding.ASCII.GetBytes("switch_to ok"));
+                }
+            });
+            client.Connect("127.0.0.2");
+            server.Wait();
+            Assert.Equal("[DISCONNECTED]", client.SendCommand("ping"));
+            Assert.False(client.connected);
+            closing.Stop();
         }
 
         [Fact]
