@@ -366,13 +366,15 @@ namespace TauDebugger.ViewModels
             }
 
             // Update GUI items
-            MappingModulesAvalonia = $"Connected modules: {String.Join(",",MappingModules)}";
+            // (the module list grows under the data lock in GetModuleData)
+            lock(network.DataLocker)
+            {
+                MappingModulesAvalonia = $"Connected modules: {String.Join(",",MappingModules)}";
+            }
 
-            // ComboBox requires this extra step for some reason.
-            MappingTemplatesAvalonia.Clear();
-            // The list instance is changed in place, so the property setter raises no change
-            // notification here.
-            MappingTemplatesAvalonia.AddRange(MappingTemplates);
+            // ComboBox requires a new list instance, so the property setter raises the change
+            // notification.
+            MappingTemplatesAvalonia = new List<string>(MappingTemplates);
         }
 
         public void AddMappingData()

@@ -29,6 +29,11 @@ namespace TauDebugger.Tests
             Assert.Equal("127.0.0.1", vm.HubIPString);
             Assert.True(vm.IsCmdSrvConnected);
             Assert.Equal(new[] { "left_arm", "right_arm" }, vm.MappingTemplatesAvalonia);
+
+            bool templatesRaised = false;
+            vm.PropertyChanged += (s, e) => templatesRaised |= e.PropertyName == nameof(vm.MappingTemplatesAvalonia);
+            vm.UpdateMappingData();
+            Assert.True(templatesRaised);
         }
 
         [Fact]
