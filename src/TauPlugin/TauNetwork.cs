@@ -250,8 +250,7 @@ namespace TauPlugin
         {
             UdpClient socket = result.AsyncState as UdpClient;
             IPEndPoint remoteEP = new IPEndPoint(0, 0);
-            Byte[] packet = socket.EndReceive(result, ref remoteEP);
-            string data = Encoding.UTF8.GetString(packet, 0, packet.Length);
+            socket.EndReceive(result, ref remoteEP);
 
             announce_packet = new AnnouncerDataObj();
             announce_packet.HubIP = remoteEP.Address.ToString();
